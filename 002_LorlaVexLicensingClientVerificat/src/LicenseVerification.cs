@@ -26,6 +26,7 @@ namespace LorlaVex.Licensing.Client.Verification
         private System.Security.Cryptography.TripleDES featureKey;
         private string productName;
         private ErrorStatusType m_errorStatus;
+        private LicenseKey verifiedKey;
 
         private List<ProductLicense> productLicenses;
         private bool licensesLoaded;
@@ -558,6 +559,7 @@ namespace LorlaVex.Licensing.Client.Verification
                 try
                 {
                     ProductLicense license = new ProductLicense(product, licenseType);
+                    license.Key = this.verifiedKey;
                     if (licenseType == LicenseType.Evaluation)
                     {
                         license.ExpirationDate = expirationDate;
@@ -642,6 +644,7 @@ namespace LorlaVex.Licensing.Client.Verification
                 if(CryptoHelper.VerifyData(licenseXML, signature, key))
                 {
                     verificationStatus = ErrorStatusType.ErrorClear;
+                    this.verifiedKey = key;
 
                     if(licenseFile != null)
                     {

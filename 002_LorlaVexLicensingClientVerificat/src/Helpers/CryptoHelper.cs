@@ -24,7 +24,6 @@ namespace LorlaVex.Licensing.Client.Verification.Helpers
 		{
             string resource = @"LorlaVex.Licensing.Client.Verification.Resources." + resourceName;
 
-            var cert = new X509Certificate2();
             byte[] resBytes;
 
             using (var stream = typeof(CryptoHelper).Assembly.GetManifestResourceStream(resource))
@@ -34,7 +33,7 @@ namespace LorlaVex.Licensing.Client.Verification.Helpers
 			    stream.Read(resBytes, 0, resBytes.Length);
             }
 
-			cert.Import(resBytes);
+			var cert = new X509Certificate2(resBytes);
 
 			certificates.Add(licenseKey, cert);
         }
