@@ -169,10 +169,11 @@ namespace LorlaVex.Tests
                 await presenter.Send();
 
                 Assert.Null(view.Error);
-                Assert.True(server.Received.Wait(5000));
-                Match attachment = Regex.Match(server.Received.Result,
+                Assert.Same(server.Received, await Task.WhenAny(server.Received, Task.Delay(5000)));
+                string mail = await server.Received;
+                Match attachment = Regex.Match(mail,
                     @"filename=""?LicenseRequest_Acme_jo_\d{12}\.xml""?\r?\n\r?\n(?<body>[A-Za-z0-9+/=\r\n]+)");
-                Assert.True(attachment.Success, server.Received.Result);
+                Assert.True(attachment.Success, mail);
                 XmlDocument request = new XmlDocument();
                 request.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(attachment.Groups["body"].Value)).TrimStart('\uFEFF'));
                 AssertRequest(request);
