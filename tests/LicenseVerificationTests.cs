@@ -116,6 +116,7 @@ namespace LorlaVex.Tests
         {
             string current = Environment.CurrentDirectory;
             File.WriteAllText(Path.Combine(this.folder, "tool.elic"), TamperedLicense());
+            File.WriteAllText(Path.Combine(this.folder, "broken.elic"), "<License><{}/></License>");
             try
             {
                 foreach (LoggingLevel level in new[] { LoggingLevel.Trace, LoggingLevel.Performance })
@@ -132,6 +133,7 @@ namespace LorlaVex.Tests
                     }
                     Assert.Contains("==================== Log started", log);
                     Assert.Equal(level == LoggingLevel.Trace, log.Contains("License signature invalid"));
+                    Assert.Equal(level == LoggingLevel.Trace, log.Contains("Name cannot begin with the '{' character"));
                     Assert.Equal(level == LoggingLevel.Performance, log.Contains("Timer Full License Load ended"));
                 }
             }

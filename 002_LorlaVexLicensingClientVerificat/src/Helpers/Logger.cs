@@ -36,7 +36,6 @@ namespace LorlaVex.Licensing.Client.Verification.Helpers
             {
                 if (LoggingLevel != LoggingLevel.Disabled)
                 {
-                    initialized = true;
                     indent = 0;
                     timers = new Dictionary<string, DateTime>();
 
@@ -47,6 +46,7 @@ namespace LorlaVex.Licensing.Client.Verification.Helpers
                     // log file.
                     logStream = File.Open(logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                     logWriter = new StreamWriter(logStream);
+                    initialized = true;
 
                     // The header is written when either Trace or Performance is on.
                     Message(LoggingLevel.Trace | LoggingLevel.Performance, "==================== Log started");
@@ -98,9 +98,9 @@ namespace LorlaVex.Licensing.Client.Verification.Helpers
 
         public void Exception(Exception ex, string message, params object[] args)
         {
-            // The exception text is merged into the format string, so braces in the message or
-            // stack trace can make string formatting throw.
-            Message(LoggingLevel.Trace, message + Environment.NewLine + ex.Message + Environment.NewLine + ex.StackTrace, args);
+            // Only the message is a format string; the exception text is passed as an argument,
+            // so braces in its message or stack trace are written as they are.
+            Message(LoggingLevel.Trace, "{0}", String.Format(message, args) + Environment.NewLine + ex.Message + Environment.NewLine + ex.StackTrace);
         }
 
         public void StartTimer(string name)
